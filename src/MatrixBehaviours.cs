@@ -1,0 +1,14 @@
+using UnityEngine;
+
+namespace Renrozo.AttributeMatrix {
+    public enum OriginKind { Sword, Goblet, Spell, DropWeapon, DropConsumable }
+
+    /// <summary>
+    /// This tags an object with its origin, and SpellId stays -1 unless set.
+    /// </summary>
+    public sealed class MatrixOrigin : MonoBehaviour {
+        public OriginKind Kind;
+        public bool Root;
+        public int SpellId = -1;
+    }
+}
