@@ -1,7 +1,7 @@
 using UnityEngine;
 
 namespace Renrozo.AttributeMatrix {
-    public enum OriginKind { Sword, Goblet, Spell, DropWeapon, DropConsumable }
+    public enum OriginKind { Sword, Goblet, Spell, DropWeapon, DropConsumable, Ranged, Thrown, Summon }
 
     /// <summary>
     /// This tags an object with its origin, and SpellId stays -1 unless set.

@@ -39,6 +39,10 @@ public static class Patches {
   foreach(var t in new[]{typeof(AirCut),typeof(RayCastSpell),typeof(DeathBeam)}) foreach(var m in t.GetMethods(All).Where(m=>m.GetMethodBody()!=null))
    h.Patch(m,transpiler:new(typeof(Patches),nameof(RangeRewrite)));
  }
+ /// <summary>
+ /// Lib.Harmony's form of HarmonyX's UnpatchSelf: removes only this instance's patches.
+ /// </summary>
+ public static void UnpatchSelf(this Harmony h)=>h.UnpatchAll(h.Id);
  static MethodInfo Method(string name)=>AccessTools.Method(typeof(Patches),name);
  static void Call(List<CodeInstruction> list,string name,string? id=null){if(id!=null)list.Add(new(OpCodes.Ldstr,id));list.Add(new(OpCodes.Call,Method(name)));}
  public static float Field(float value,string key){
