@@ -50,11 +50,13 @@ public class SettingsTests : World
     }
 
     [Fact]
-    public void SelectedPresetAppliesItsFileAndAnEditMakesItCustom()
+    public void SelectedPresetChosenInTheFileAppliesAtTheNextStartAndAnEditMakesItCustom()
     {
         Start(0, 0, 0, 10, 0, 0, 0);
-        Entry<string>("Presets", "SelectedPreset").Value = BuiltInPresets.RecommendedName;
-        Host.Run(.1f);
+        UnityEngine.Object.Destroy(Plugin);
+        string file = Path.Combine(Root, Plugin.Guid + ".cfg");
+        File.WriteAllText(file, File.ReadAllText(file).Replace("SelectedPreset = Vanilla attributes", "SelectedPreset = Selnovex overhaul"));
+        Start(0, 0, 0, 10, 0, 0, 0);
         Assert.Equal(300, P.maxHealth);
         Assert.Equal(BuiltInPresets.RecommendedName, Entry<string>("Metadata", "AppliedPresetSelection").Value);
         Cell("max_hp", "CON").Value = 11;
@@ -258,12 +260,10 @@ public class IncomingTests : World
         Use(("hit_damage_reduction", "STR", 50), ("flat_hit_reduction", "STR", 5));
         Host.Health.Damage(30, 0, 0, 0, 0);
         Assert.Equal(90, P.health);
-        Host.Weapon.blocking = true;
+        Use(("guard", "STR", 50));
+        Host.Weapon.blocking = true; Host.Weapon.guard = 60;
         Host.Health.Damage(40, 0, 0, 0, 0);
-        Assert.Equal(85, P.health);
-        Use(("hit_damage_reduction", "STR", 50), ("flat_hit_reduction", "STR", 5), ("guard", "STR", 50));
-        Host.Health.Damage(40, 0, 0, 0, 0);
-        Assert.Equal(85, P.health);
+        Assert.Equal(82, P.health);
     }
 
     [Fact]
