@@ -195,7 +195,7 @@ public class MenuTests : World
         Environment.SetEnvironmentVariable("XDG_OPEN_LOG", opened);
         Environment.SetEnvironmentVariable("PATH", Path.GetFullPath("../../../../stubs") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Press("open-preset-folder");
-        for (int i = 0; i < 100 && !File.Exists(opened); i++) Thread.Sleep(100);
+        for (int i = 0; i < 100 && !(File.Exists(opened) && new FileInfo(opened).Length > 0); i++) Thread.Sleep(100);
         Assert.Equal(Presets, File.ReadAllText(opened).Trim());
     }
 }
