@@ -268,14 +268,17 @@ public static class Patches {
    if(c.opcode==OpCodes.Stfld&&c.operand is FieldInfo gold&&gold.DeclaringType==typeof(CoinsDropNew)&&gold.Name=="goldValue")Call(output,"Gold");
    output.Add(c);
    // The call goes after the field load, so the loaded value is replaced on the stack. An int
-   // field reuses a following conv.r4 when there is one, so the float result takes its place.
+   // field reuses a following conv.r4 when there is one, so the float result takes its place;
+   // otherwise the result is converted back to int.
    if(c.opcode==OpCodes.Ldfld&&c.operand is FieldInfo f&&f.DeclaringType!=null){string full=f.DeclaringType.Name+"."+f.Name;
     if(Fields.TryGetValue(full,out var key)){
      // Poise damage is scaled only inside Enemy.GetDamaged. Other poise reads keep their native
      // value.
      if(key!="poise_damage"||(type=="Enemy"&&method=="GetDamaged")){
-      if(f.FieldType==typeof(int)){if(i+1<list.Count&&list[i+1].opcode==OpCodes.Conv_R4)output.Add(list[++i]);else output.Add(new(OpCodes.Conv_R4));}
+      bool toInt=false;
+      if(f.FieldType==typeof(int)){if(i+1<list.Count&&list[i+1].opcode==OpCodes.Conv_R4)output.Add(list[++i]);else{output.Add(new(OpCodes.Conv_R4));toInt=true;}}
       Call(output,"Field",key);
+      if(toInt)output.Add(new(OpCodes.Conv_I4));
      }
     }
     // LateUpdate passes capture=false and reuses the cached duration. Other methods pass true and

@@ -26,8 +26,8 @@ public class Progress : MonoBehaviour
 {
     public static Progress Instance;
     public float bs_strength, bs_dexterity, bs_constitution, bs_intelligenc, bs_force, bs_resistance;
-    public float health = 100, maxHealth = 100, mana = 50, maxMana = 50, resistance, exp;
-    public int ring1, ring2, ring3, ring4, currentSaveFile;
+    public float health = 100, maxHealth = 100, mana = 50, maxMana = 50, resistance;
+    public int exp, ring1, ring2, ring3, ring4, currentSaveFile;
     public bool transition;
     /// <summary>The slot's saved game; null for a new character.</summary>
     public GameData saveData;
@@ -193,8 +193,8 @@ public class ResourcePotion : MonoBehaviour
 public class Enemy : MonoBehaviour
 {
     public Progress progress;
-    public float health = 100, poise = 100, expDroped = 20, poisonLoad, bleedLoad, burnLoad;
-    public int goldDroped = 10;
+    public float health = 100, poise = 100, poisonLoad, bleedLoad, burnLoad;
+    public int expDroped = 20, goldDroped = 10;
     public bool isDead;
     /// <summary>Rolls from 1 to 100 (more with luck rings) at or above each threshold drop from dropTier1, 2 or 3.</summary>
     public int[] dropReqTiers = { 50, 80, 95 };
