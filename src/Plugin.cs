@@ -71,7 +71,7 @@ namespace Renrozo.AttributeMatrix
 
         Preset ReadDefaultPreset()
         {
-            var named=PresetFiles.FindNamed(PresetFolder,activeName.Value); if(named!=null) return PresetFiles.Read(named);
+            var named=PresetFiles.FindNamed(PresetFolder,defaultPreset.Value); if(named!=null) return PresetFiles.Read(named);
             return Preset.Defaults(true);
         }
         string ContextFile(int slot) => slot>=0 ? Path.Combine(Root,"characters","slot-"+slot+".cfg") : Path.Combine(Root,"active-default.cfg");
@@ -97,9 +97,9 @@ namespace Renrozo.AttributeMatrix
             candidate.Validate();
             // Resolve and validate the character file before mutating session state or the primary
             // generation. Unavailable slot files fail here and leave active settings unchanged.
-            var othersTarget=StandardSettings.Open(ContextFile(scope),candidate,scope);
+            var characterSettings=StandardSettings.Open(ContextFile(scope),candidate,scope);
             var oldPrimary=Settings.Checkpoint();
-            var oldOthers=othersTarget.Checkpoint();
+            var oldCharacter=characterSettings.Checkpoint();
             string oldSelection=selectedPreset.Value; string oldAppliedSelection=appliedPresetSelection.Value;
             bool saveAfterSetting=SettingsFile.SaveOnConfigSet; SettingsFile.SaveOnConfigSet=false; syncingPicker=true;
             try
@@ -107,10 +107,10 @@ namespace Renrozo.AttributeMatrix
                 // Pickers, the character file and the primary file change together; any exception
                 // restores all three checkpoints and selector values, then rethrows.
                 selectedPreset.Value=appliedPresetSelection.Value=ChoiceFor(candidate);
-                othersTarget.Write(candidate,scope,true,false,false);
+                characterSettings.Write(candidate,scope,true,false,false);
                 Settings.Write(candidate,scope,true,true,false);
             }
-            catch{selectedPreset.Value=oldSelection; appliedPresetSelection.Value=oldAppliedSelection;try{oldPrimary.Restore();}catch(Exception e){Logger.LogError("Primary configuration recovery failed: "+e);}try{oldOthers.Restore();}catch(Exception e){Logger.LogError("Character configuration recovery failed: "+e);}throw;}
+            catch{selectedPreset.Value=oldSelection; appliedPresetSelection.Value=oldAppliedSelection;try{oldPrimary.Restore();}catch(Exception e){Logger.LogError("Primary configuration recovery failed: "+e);}try{oldCharacter.Restore();}catch(Exception e){Logger.LogError("Character configuration recovery failed: "+e);}throw;}
             finally{syncingPicker=false;SettingsFile.SaveOnConfigSet=saveAfterSetting;}
             // primaryScope moves only after both writes succeed.
             primaryScope=scope;
@@ -199,7 +199,7 @@ namespace Renrozo.AttributeMatrix
         public static float Native(string id,float fallback) => Ready ? Instance.active.vanillaEffects[id] : fallback;
         public static Preset Current => Instance?.active;
         public string Root; public string PresetFolder; public Preset active;
-        Harmony harmony; bool initialized; ConfigEntry<string> activeName;
+        Harmony harmony; bool initialized; ConfigEntry<string> defaultPreset;
         bool secretScalingEnabled; float hpDelta, manaDelta;
         static FieldInfo eyeColliderField; static SphereCollider eyeCollider;
         FpsController player; float nextSearch,regenElapsed; Progress previous;
@@ -296,9 +296,9 @@ namespace Renrozo.AttributeMatrix
             // Rates are per minute: a flat part plus a percent of the maximum, floored at 0. With
             // hp_regen 6, hp_regen_percent 2 and maxHealth 200, that is 10 per minute, so 3
             // seconds add 0.5 HP.
-            float pre=Math.Max(0,C("hp_regen")+p.maxHealth*C("hp_regen_percent")/100f); float mpre=Math.Max(0,C("mana_regen")+p.maxMana*C("mana_regen_percent")/100f);
-            p.health=Math.Min(p.maxHealth,p.health+pre*seconds/60f);
-            p.mana=Math.Min(p.maxMana,p.mana+mpre*seconds/60f);
+            float hpPerMinute=Math.Max(0,C("hp_regen")+p.maxHealth*C("hp_regen_percent")/100f); float manaPerMinute=Math.Max(0,C("mana_regen")+p.maxMana*C("mana_regen_percent")/100f);
+            p.health=Math.Min(p.maxHealth,p.health+hpPerMinute*seconds/60f);
+            p.mana=Math.Min(p.maxMana,p.mana+manaPerMinute*seconds/60f);
         }
         string SlotFile(Progress p)=>Path.Combine(Root,"characters","slot-"+p.currentSaveFile+".json");
         public void SelectCharacterPreset(Progress p)
@@ -377,7 +377,7 @@ namespace Renrozo.AttributeMatrix
         /// collapses a .cfg and .json of the same name, or a file named like a built-in, into one
         /// entry.
         /// </summary>
-        string[] AvailablePresets()=>new[]{"Vanilla attributes","Selnovex overhaul"}.Concat(Directory.GetFiles(PresetFolder,"*.cfg").Concat(Directory.GetFiles(PresetFolder,"*.json")).Select(Path.GetFileNameWithoutExtension).Where(n=>!BuiltInPresets.IsRetired(n)&&n!=CustomPresetChoice).OrderBy(n=>n,StringComparer.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        string[] AvailablePresets()=>new[]{BuiltInPresets.VanillaName,BuiltInPresets.RecommendedName}.Concat(Directory.GetFiles(PresetFolder,"*.cfg").Concat(Directory.GetFiles(PresetFolder,"*.json")).Select(Path.GetFileNameWithoutExtension).Where(n=>!BuiltInPresets.IsRetired(n)&&n!=CustomPresetChoice).OrderBy(n=>n,StringComparer.OrdinalIgnoreCase)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         static string RawEntry(string path,string section,string key)
         {
             if(!File.Exists(path)) return null;
@@ -398,18 +398,18 @@ namespace Renrozo.AttributeMatrix
             // Preserve the exact selector value already written to disk. ConfigFile still contains
             // its initial value at Awake, so reading the property here would erase a previous choice.
             string stored=RawEntry(SettingsFile.ConfigFilePath,"Presets","SelectedPreset");
-            BindPickerEntries(stored ?? (existing?CustomPresetChoice:"Vanilla attributes"),RawEntry(SettingsFile.ConfigFilePath,"Presets","DefaultPreset"));
+            BindPickerEntries(stored ?? (existing?CustomPresetChoice:BuiltInPresets.VanillaName),RawEntry(SettingsFile.ConfigFilePath,"Presets","DefaultPreset"));
             // Machine metadata props the UI select back to its committed choice without applying.
             appliedPresetSelection=SettingsFile.Bind("Metadata","AppliedPresetSelection",selectedPreset.Value,"Internal last applied selector value. Updated automatically; choose Presets.SelectedPreset to load a preset.");
         }
 
         void BindPickerEntries(string selected,string fallback)
         {
-            activeName=SettingsFile.Bind("Presets","DefaultPreset","Vanilla attributes",new ConfigDescription("Preset used for characters without a saved configuration. Vanilla attributes is the default. This choice does not replace an existing character's saved settings.",new AcceptableValueList<string>(pickerChoices)));
+            defaultPreset=SettingsFile.Bind("Presets","DefaultPreset",BuiltInPresets.VanillaName,new ConfigDescription("Preset used for characters without a saved configuration. Vanilla attributes is the default. This choice does not replace an existing character's saved settings.",new AcceptableValueList<string>(pickerChoices)));
             // DefaultPreset is reassigned only when the file had a value; a name no longer offered
             // falls back to Vanilla attributes.
-            if(fallback!=null) activeName.Value=pickerChoices.FirstOrDefault(n=>n.Equals(fallback,StringComparison.OrdinalIgnoreCase)) ?? "Vanilla attributes";
-            selectedPreset=SettingsFile.Bind("Presets","SelectedPreset","Vanilla attributes",new ConfigDescription("Choose a preset to replace all scaling values for the current character/context when applying settings (or on next launch in the desktop manager). Custom settings preserves manually edited values. Preset selection takes precedence over coefficient edits in the same Apply. Use the MCM Refresh preset list action and reopen this page, or restart after adding shared files.",new AcceptableValueList<string>(pickerChoices.Concat(new[]{CustomPresetChoice}).ToArray())));
+            if(fallback!=null) defaultPreset.Value=pickerChoices.FirstOrDefault(n=>n.Equals(fallback,StringComparison.OrdinalIgnoreCase)) ?? BuiltInPresets.VanillaName;
+            selectedPreset=SettingsFile.Bind("Presets","SelectedPreset",BuiltInPresets.VanillaName,new ConfigDescription("Choose a preset to replace all scaling values for the current character/context when applying settings (or on next launch in the desktop manager). Custom settings preserves manually edited values. Preset selection takes precedence over coefficient edits in the same Apply. Use the MCM Refresh preset list action and reopen this page, or restart after adding shared files.",new AcceptableValueList<string>(pickerChoices.Concat(new[]{CustomPresetChoice}).ToArray())));
             // A stored selection that is no longer offered becomes Custom settings, so a missing
             // file is never treated as selected.
             selectedPreset.Value=pickerChoices.FirstOrDefault(n=>n.Equals(selected,StringComparison.OrdinalIgnoreCase)) ?? CustomPresetChoice;
@@ -427,10 +427,10 @@ namespace Renrozo.AttributeMatrix
             bool save=SettingsFile.SaveOnConfigSet;SettingsFile.SaveOnConfigSet=false;syncingPicker=true;
             try
             {
-                string selectedName=selectedPreset.Value,defaultName=activeName.Value,appliedSelection=appliedPresetSelection.Value;
+                string selectedName=selectedPreset.Value,defaultName=defaultPreset.Value,appliedSelection=appliedPresetSelection.Value;
                 // The acceptable value list is fixed when an entry is bound, so the entries are
                 // removed and bound again to offer new choices.
-                selectedPreset.SettingChanged-=PickerChanged; SettingsFile.Remove(selectedPreset.Definition); SettingsFile.Remove(activeName.Definition);
+                selectedPreset.SettingChanged-=PickerChanged; SettingsFile.Remove(selectedPreset.Definition); SettingsFile.Remove(defaultPreset.Definition);
                 pickerChoices=discovered; BindPickerEntries(selectedName,defaultName);
                 // If the selection survived the rebind, the applied marker stays unchanged. If it
                 // was remapped, the marker follows it, so the remap is not taken for a new user
