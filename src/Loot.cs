@@ -18,9 +18,9 @@ namespace Renrozo.AttributeMatrix {
         /// Each ring bonus counts once, however many slots hold it, so luck is 0, 10, 25 or 35.
         /// </summary>
         public static int Luck(Progress p) {
-            bool p2 = (p.ring1 == 32) || (p.ring2 == 32) || (p.ring3 == 32) || (p.ring4 == 32);
-            bool p1 = (p.ring1 == 33) || (p.ring2 == 33) || (p.ring3 == 33) || (p.ring4 == 33);
-            return (p2 ? 10 : 0) + (p1 ? 25 : 0);
+            bool minorLuckRing = (p.ring1 == 32) || (p.ring2 == 32) || (p.ring3 == 32) || (p.ring4 == 32);
+            bool majorLuckRing = (p.ring1 == 33) || (p.ring2 == 33) || (p.ring3 == 33) || (p.ring4 == 33);
+            return (minorLuckRing ? 10 : 0) + (majorLuckRing ? 25 : 0);
         }
         public static int Roll(Enemy enemy, Progress p, Func<double> random,
                                Func<int,int,int> tableRandom, Action<GameObject,Vector3> spawn) {
@@ -33,9 +33,9 @@ namespace Renrozo.AttributeMatrix {
                 // to 135 with luck.
                 int tier = Tier(tableRandom(1, 101) + Luck(p), enemy.dropReqTiers);
                 if (tier < 0) continue;
-                var arr = Tables[tier].GetValue(enemy) as GameObject[];
-                if (arr == null || arr.Length == 0) continue;
-                GameObject prefab = arr[tableRandom(0, arr.Length)];
+                var drops = Tables[tier].GetValue(enemy) as GameObject[];
+                if (drops == null || drops.Length == 0) continue;
+                GameObject prefab = drops[tableRandom(0, drops.Length)];
                 if (!prefab) continue;
                 spawn(prefab, enemy.deathParticleSpwanPoint
                     ? enemy.deathParticleSpwanPoint.transform.position : enemy.transform.position);
