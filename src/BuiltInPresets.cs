@@ -60,7 +60,7 @@ public static class BuiltInPresets
     /// </summary>
     public static int EnsureFiles(string folder) {
         Directory.CreateDirectory(folder);
-        var repairs = 0;
+        var created = 0;
         foreach (var file in Directory.GetFiles(folder)) {
             // Matching ignores case, so "original OVERHAUL.cfg" is retired too; files with other
             // extensions stay in place.
@@ -82,12 +82,12 @@ public static class BuiltInPresets
             var existing = PresetFiles.FindNamed(folder, template.name);
             if (existing is null) {
                 PresetFiles.Write(PresetFiles.SafeConfigFile(folder, template.name), template);
-                repairs++;
+                created++;
             } else if (template.name == RecommendedName && Path.GetExtension(existing) == ".cfg" && IsPreviousRecommended(PresetFiles.Read(existing))) {
                 PresetFiles.Write(existing, template);
             }
         }
-        return repairs;
+        return created;
     }
 
     /// <summary>True when <paramref name="p"/> exactly matches one of the earlier releases of the Recommended preset.</summary>
