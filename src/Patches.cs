@@ -295,13 +295,13 @@ public static class Patches {
    // Looks back at most five instructions for fallingDamageTiers, so only a tier element read gets
    // the threshold added.
    if(type=="FpsController"&&method=="Update"&&c.opcode==OpCodes.Ldelem_R4&&i>=2&&list.Take(i).Skip(Math.Max(0,i-5)).Any(x=>x.operand is FieldInfo fd&&fd.Name=="fallingDamageTiers"))Call(output,"FallThreshold");
-   if(type=="WeaponUsage"&&method=="Attack"&&c.opcode==OpCodes.Ldc_R4&&c.operand is float peakRatio)
+   if(type=="WeaponUsage"&&method=="Attack"&&c.opcode==OpCodes.Ldc_R4&&c.operand is float constant)
     {
-     if(Math.Abs(peakRatio-1.2f)<0.00001f)
+     if(Math.Abs(constant-1.2f)<0.00001f)
      {Call(output,"Peak");peakHits++;}
      // The 0.25 constant counts as the peak window only right after a loadTime read. The matching
      // 1.2 constant is the peak multiplier. Each must appear exactly once.
-     if(Math.Abs(peakRatio-0.25f)<0.00001f&&i>0&&list[i-1].operand is FieldInfo window&&window.Name=="loadTime")
+     if(Math.Abs(constant-0.25f)<0.00001f&&i>0&&list[i-1].operand is FieldInfo window&&window.Name=="loadTime")
      {Call(output,"PeakWindow");peakWindows++;}
     }
    if(type=="PlayerHealthController"&&method=="LateUpdate"&&c.opcode==OpCodes.Ldc_R4&&c.operand is float decay){
